@@ -47,7 +47,7 @@ namespace LostCamps
             CampSettings.Bind(Config);
             CampManager.Init(Logger, dir);
 
-            // The Guid doubles as the Harmony ID, so UnpatchSelf in OnDestroy removes only the
+            // The Guid doubles as the Harmony ID, so UnpatchAll(Guid) in OnDestroy removes only the
             // patches applied here.
             _harmony = new Harmony(Guid);
             _harmony.PatchAll(typeof(LostCampsPlugin).Assembly);
@@ -92,7 +92,7 @@ namespace LostCamps
         {
             JournalWindow.Hide();
             Parchment.Release();
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(Guid);
         }
     }
 
