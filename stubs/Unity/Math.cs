@@ -76,10 +76,11 @@ namespace UnityEngine
         public static Quaternion FromToRotation(Vector3 from, Vector3 to)
         {
             float cos = Vector3.Dot(from, to) / (from.magnitude * to.magnitude);
+            if (cos > 0.999999f) return identity;
             Vector3 axis = Vector3.Cross(from, to);
             // Opposite directions have no cross product; any axis square to from serves.
-            if (axis.magnitude < 1e-6f) axis = cos > 0f ? Vector3.up : Vector3.Cross(from, MathF.Abs(from.x) < 0.9f ? new Vector3(1f, 0f, 0f) : Vector3.up);
-            return cos > 0.999999f ? identity : AngleAxis(MathF.Acos(Math.Clamp(cos, -1f, 1f)) * 180f / MathF.PI, axis);
+            if (axis.magnitude < 1e-6f) axis = Vector3.Cross(from, MathF.Abs(from.x) < 0.9f ? new Vector3(1f, 0f, 0f) : Vector3.up);
+            return AngleAxis(MathF.Acos(Math.Clamp(cos, -1f, 1f)) * 180f / MathF.PI, axis);
         }
 
         public static Quaternion operator *(Quaternion a, Quaternion b) => new Quaternion(
