@@ -48,7 +48,7 @@ namespace LostCamps.Camps
 
         private static string LabelOf(string prefab)
         {
-            PoiRule rule = CampManager.PoiRules.FirstOrDefault(r => prefab.StartsWith(r.prefix, StringComparison.Ordinal));
+            PoiRule rule = Pois.RuleFor(CampManager.PoiRules, prefab);
             return rule != null ? rule.text : prefab;
         }
 

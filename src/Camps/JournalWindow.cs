@@ -82,9 +82,11 @@ namespace LostCamps.Camps
 
         internal static void Open(CampRecord camp)
         {
-            _page = camp.pack + ":" + camp.entry;
+            _page = PageOf(camp);
             _open = Ready;
         }
+
+        private static string PageOf(CampRecord c) => c.pack + ":" + c.entry;
 
         internal static void Hide()
         {
@@ -114,10 +116,10 @@ namespace LostCamps.Camps
         private static void DrawPages(int id)
         {
             var pages = _journal.Ordered();
-            CampRecord shown = pages.FirstOrDefault(c => c.pack + ":" + c.entry == _page) ?? pages.FirstOrDefault();
+            CampRecord shown = pages.FirstOrDefault(c => PageOf(c) == _page) ?? pages.FirstOrDefault();
             _scroll = GUILayout.BeginScrollView(_scroll);
             foreach (CampRecord c in pages)
-                if (GUILayout.Button("Day " + c.day + ", " + c.author)) _page = c.pack + ":" + c.entry;
+                if (GUILayout.Button("Day " + c.day + ", " + c.author)) _page = PageOf(c);
             if (shown == null) GUILayout.Label("No pages yet. Read the signs at abandoned camps.");
             else
             {

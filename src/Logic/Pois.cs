@@ -54,6 +54,12 @@ namespace LostCamps.Logic
             R("ShipWreck", "a shipwreck"), R("WoodHouse", "an abandoned house"), R("DrakeNest", "a drake nest"),
         };
 
+        /// <summary>
+        /// The first rule whose prefix the prefab name starts with, or null; shared with the
+        /// labels that fill {place}, so a note and its hints name a place alike.
+        /// </summary>
+        internal static PoiRule RuleFor(IList<PoiRule> rules, string prefab) => rules.FirstOrDefault(q => prefab.StartsWith(q.prefix, StringComparison.Ordinal));
+
         private static PoiRule R(string prefix, string text) => new PoiRule { prefix = prefix, text = text };
 
         /// <summary>
@@ -63,7 +69,7 @@ namespace LostCamps.Logic
         internal static string Describe(double x, double z, double targetX, double targetZ, IList<Place> places, IList<PoiRule> rules, float radius, int maxKinds)
         {
             List<string> kinds = places
-                .Select(p => new { p, d = Rules.Distance(x, z, p.X, p.Z), rule = rules.FirstOrDefault(q => p.Prefab.StartsWith(q.prefix, StringComparison.Ordinal)) })
+                .Select(p => new { p, d = Rules.Distance(x, z, p.X, p.Z), rule = RuleFor(rules, p.Prefab) })
                 .Where(k => k.rule != null && k.d <= radius && Rules.Distance(k.p.X, k.p.Z, targetX, targetZ) >= 1)
                 .GroupBy(k => k.rule.text).Select(g => g.OrderBy(k => k.d).First())
                 .OrderBy(k => k.d).Take(maxKinds)

@@ -77,14 +77,16 @@ namespace UnityEngine
             transform.gameObject = this;
             Components.Add(transform);
             Live.Add(this);
-            foreach (Type t in components.Where(t => t != typeof(RectTransform))) Attach((Component)Activator.CreateInstance(t, true));
+            foreach (Type t in components.Where(t => t != typeof(RectTransform))) Add(t);
         }
 
         public Transform transform { get; }
         public bool activeSelf => _active;
         public bool activeInHierarchy => _active && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
-        public T AddComponent<T>() where T : Component => (T)Attach((Component)Activator.CreateInstance(typeof(T), true));
+        public T AddComponent<T>() where T : Component => (T)Add(typeof(T));
+
+        private Component Add(Type type) => Attach((Component)Activator.CreateInstance(type, true));
 
         public T GetComponent<T>() => Components.OfType<T>().FirstOrDefault();
 
