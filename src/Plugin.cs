@@ -365,6 +365,7 @@ namespace LostCamps
             // Resolved the same way AddFrom checked it, from the entry's root and relative image
             // path.
             string path = Path.GetFullPath(Path.Combine(s.Root, s.Entry.Image));
+            Texture2D tex = null;
             try
             {
                 var fi = new FileInfo(path);
@@ -373,7 +374,7 @@ namespace LostCamps
                 if (fi.Length > MaxImageBytes) { Once("big:" + s.Entry.Id, "'" + s.Entry.Id + "' is larger than 32 MB; skipped"); return null; }
                 // The 2×2 size is a placeholder, because LoadImage resizes the texture to the
                 // decoded image. Clamp avoids edge bleed when the image is scaled.
-                var tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
+                tex = new Texture2D(2, 2, TextureFormat.RGBA32, false);
                 tex.name = "DAL_Sleep_" + s.Entry.Id;
                 tex.wrapMode = TextureWrapMode.Clamp;
                 tex.filterMode = FilterMode.Bilinear;
@@ -387,7 +388,7 @@ namespace LostCamps
                 // On success the caller owns the texture. SleepArtView destroys it in OnDestroy.
                 return tex;
             }
-            catch (Exception e) { Once("load:" + s.Entry.Id, "'" + s.Entry.Id + "' could not be loaded (" + e.Message + "); skipped"); return null; }
+            catch (Exception e) { if (tex != null) UnityEngine.Object.Destroy(tex); Once("load:" + s.Entry.Id, "'" + s.Entry.Id + "' could not be loaded (" + e.Message + "); skipped"); return null; }
         }
 
         private static string StatePath => Path.Combine(_stateDir, "sleep-state.txt");

@@ -169,6 +169,22 @@ namespace LostCamps.Tests
         }
 
         [Fact]
+        public void ReloadWithMoreTargetsForgetsSpotsRefusedUnderTheOldList()
+        {
+            Start();
+            Set("Server", "PlacementEnabled", "true");
+            UnityEngine.Vector3 refused = CampManager.Propose(CampManager.CurrentTargets[0], 1, out _);
+            Run("build " + refused.x + " " + refused.z, "goto " + refused.x + " " + refused.z);
+            Assert.Equal(0, CampManager.ScanFromHarness());
+            string lore = Path.Combine(Config, "LostCamps", "lore.json");
+            File.WriteAllText(lore, File.ReadAllText(lore).Replace("\"entries\": [", "\"entries\": [\n    { \"id\": \"tower\", \"day\": 2, \"author\": \"Ulf\", \"targets\": [\"StoneTowerRuins04\"], \"text\": \"Stones.\" },"));
+            Run("key J", "click Reload story pack");
+            UnityEngine.Vector3 spot = CampManager.Propose(CampManager.CurrentTargets[1], 0, out _);
+            Run("goto " + spot.x + " " + spot.z);
+            Assert.Equal(1, CampManager.ScanFromHarness());
+        }
+
+        [Fact]
         public void UnreadableWorldRecordStopsPlacementAndStaysUntouched()
         {
             Directory.CreateDirectory(Path.GetDirectoryName(Record));

@@ -114,8 +114,9 @@ namespace LostCamps.Camps
             pack.Validate();
             _pack = pack;
             // A new pack can change which locations qualify, so targets are rebuilt on the next
-            // scan.
+            // scan, and failed-slot codes, which index the old list, are dropped with it.
             _targetsBuilt = false;
+            _failedSlots.Clear();
         }
 
         private static void WarnOnce(string key, string message)
@@ -301,7 +302,8 @@ namespace LostCamps.Camps
         }
 
         /// <summary>
-        /// Spots refused for ground or buildings are never retried until a world switch.
+        /// Spots refused for ground or buildings are never retried until a world switch or a
+        /// story pack load.
         /// </summary>
         private static readonly HashSet<int> _failedSlots = new HashSet<int>();
 
