@@ -17,8 +17,8 @@ namespace LostCamps.Logic
     [DataContract] public sealed class LorePack
     {
         /// <summary>
-        /// Limits shared in spirit with CampRecord.IsPlausible, which repeats 1000000 and 6000 as
-        /// literals.
+        /// Limits shared with CampRecord.IsPlausible, which applies the day and text limits to a
+        /// single camp.
         /// </summary>
         public const int MaxEntries = 1000, MaxTextLength = 6000, MaxDay = 1000000;
         [DataMember] public int schema = 1;
@@ -67,7 +67,7 @@ namespace LostCamps.Logic
         /// A null nearby passes, but a null author or text fails. Unlike LorePack, an empty author
         /// or text is allowed here.
         /// </summary>
-        public bool IsPlausible() => Rules.ValidId(id) && Rules.ValidId(pack) && Rules.ValidId(entry) && day >= 0 && day <= 1000000 && author != null && author.Length <= 80 && text != null && text.Length <= 6000 && (nearby == null || nearby.Length <= MaxNearbyLength);
+        public bool IsPlausible() => Rules.ValidId(id) && Rules.ValidId(pack) && Rules.ValidId(entry) && day >= 0 && day <= LorePack.MaxDay && author != null && author.Length <= 80 && text != null && text.Length <= LorePack.MaxTextLength && (nearby == null || nearby.Length <= MaxNearbyLength);
     }
 
     [DataContract] public sealed class WorldState
