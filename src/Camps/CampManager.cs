@@ -282,11 +282,10 @@ namespace LostCamps.Camps
                 if (_state.camps.Any(c => c.target == t.Key)) continue;
                 for (int variant = 0; variant < Variants; variant++)
                 {
-                    uint ignored;
-                    Vector3 spot = Propose(t, variant, out ignored);
+                    Vector3 spot = Propose(t, variant, out _);
                     float nearest = float.MaxValue;
                     foreach (Vector3 p in players)
-                        nearest = System.Math.Min(nearest, (float)Rules.Distance(p.x, p.z, spot.x, spot.z));
+                        nearest = Math.Min(nearest, (float)Rules.Distance(p.x, p.z, spot.x, spot.z));
                     if (nearest > NearMeters) continue;
                     // Example with 10 targets: slot 3, variant 2 encodes as 23. Then 23 % 10 = 3
                     // and 23 / 10 = 2.
@@ -409,7 +408,7 @@ namespace LostCamps.Camps
                                             Mathf.Cos(direction) * distance);
         }
 
-        internal static System.Collections.Generic.IList<Target> CurrentTargets
+        internal static IList<Target> CurrentTargets
         {
             get { EnsureTargets(); return _targets; }
         }
@@ -424,11 +423,10 @@ namespace LostCamps.Camps
             return Camps.Count - before;
         }
 
-        internal static System.Collections.Generic.IList<CampRecord> Camps
+        internal static IList<CampRecord> Camps
         {
             // With no state, edits to the returned list are not kept.
-            get { return _state != null ? (System.Collections.Generic.IList<CampRecord>)_state.camps
-                                        : new System.Collections.Generic.List<CampRecord>(); }
+            get { return _state != null ? _state.camps : new List<CampRecord>(); }
         }
 
         internal static bool PlacementFaulted { get { return _placementFault; } }
@@ -577,10 +575,10 @@ namespace LostCamps.Camps
                                  CampSettings.NearbyMaxKinds.Value);
         }
 
-        internal static System.Collections.Generic.IList<PoiRule> PoiRules { get { return _poiRules; } }
-        private static System.Collections.Generic.IList<PoiRule> _poiRules = Pois.Defaults;
-        private static System.Collections.Generic.List<Place> _places = new System.Collections.Generic.List<Place>();
-        internal static System.Collections.Generic.IList<Place> AllPlacesForTest
+        internal static IList<PoiRule> PoiRules { get { return _poiRules; } }
+        private static IList<PoiRule> _poiRules = Pois.Defaults;
+        private static List<Place> _places = new List<Place>();
+        internal static IList<Place> AllPlacesForTest
         { get { EnsureTargets(); return _places; } }
     }
 }

@@ -88,7 +88,7 @@ namespace LostCamps.Camps
         {
             get
             {
-                System.Collections.Generic.HashSet<string> names = new System.Collections.Generic.HashSet<string>();
+                HashSet<string> names = new HashSet<string>();
                 // Must cover every kind For can return, 0 to 2. stone_pile appears only in kind 2.
                 for (int k = 0; k < 3; k++)
                     foreach (Part part in For(k)) names.Add(part.Prefab);
