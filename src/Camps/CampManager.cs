@@ -89,10 +89,10 @@ namespace LostCamps.Camps
                 LoadLore();
                 Status = "Ready (placement is opt-in)";
             }
-            catch (Exception pack)
+            catch (Exception bad)
             {
-                Status = "No story pack: " + pack.Message;
-                _log.LogError("Lost Camps could not load its story pack, so no camps will be placed: " + pack.Message);
+                Status = "No story pack: " + bad.Message;
+                _log.LogError("Lost Camps could not load its story pack, so no camps will be placed: " + bad.Message);
             }
         }
 
@@ -387,7 +387,7 @@ namespace LostCamps.Camps
                     throw;
                 }
                 // At most one camp per tick.
-                return; // one per tick
+                return;
             }
             // No nearby spot could host one; try again next tick.
         }

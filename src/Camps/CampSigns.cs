@@ -18,9 +18,9 @@ namespace LostCamps.Camps
             // Returning true lets Valheim's own Interact run.
             if (!CampSettings.Enabled.Value || !JournalWindow.Ready) return true;
             ZNetView view = sign.GetComponent<ZNetView>();
-            string mine = CampWorld.OwnerOf(view);
+            string owner = CampWorld.OwnerOf(view);
             // An empty owner id means this is not a camp sign.
-            if (mine.Length == 0) return true;
+            if (owner.Length == 0) return true;
 
             // Holding the key opens nothing, and Valheim's Interact is skipped too.
             if (hold) { result = false; return false; }
@@ -32,7 +32,7 @@ namespace LostCamps.Camps
                 CampRecord camp = JsonFiles.Decode<CampRecord>(payload);
                 // The decoded id must match the sign's owner id, so a payload that does not belong
                 // to this sign is rejected.
-                if (camp == null || camp.id != mine || !camp.IsPlausible()) throw new System.InvalidOperationException("Invalid note data.");
+                if (camp == null || camp.id != owner || !camp.IsPlausible()) throw new System.InvalidOperationException("Invalid note data.");
                 JournalWindow.Learn(camp, LostCampsPlugin.Log);
                 JournalWindow.Open(camp);
             }
