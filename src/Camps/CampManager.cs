@@ -36,7 +36,6 @@ namespace LostCamps.Camps
         private static List<Target> _targets = new List<Target>();
         private static bool _targetsBuilt;
         private static bool _placementFault;
-        private static int _cursor;
         private static float _nextScan;
 
         /// <summary>
@@ -160,7 +159,6 @@ namespace LostCamps.Camps
             _statePath = "";
             _targets = new List<Target>();
             _targetsBuilt = false;
-            _cursor = 0;
             // Failed-slot codes index the old target list, so they mean nothing in a new world.
             _failedSlots.Clear();
             _placementFault = false;
@@ -436,7 +434,6 @@ namespace LostCamps.Camps
         {
             if (_state == null) return;
             _state.camps.Clear();
-            _cursor = 0;
             _failedSlots.Clear();
             _placementFault = false;
             SaveWorld();
