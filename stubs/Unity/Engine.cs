@@ -130,7 +130,6 @@ namespace UnityEngine
             catch (Exception) { return false; }
             tex.width = image.Width;
             tex.height = image.Height;
-            tex.Pixels = new Color[image.Width * image.Height];
             return true;
         }
     }
